@@ -25,7 +25,7 @@ app.MapPost("/v1/mask", (HttpRequest request) => Serve(request, body =>
     // Lists are cut to the limit in the order people, organizations, custom.
     var entries = Values(dictionary, "people").Select(v => (Value: v, Kind: "PERSON"))
         .Concat(Values(dictionary, "organizations").Select(v => (Value: v, Kind: "ORGANIZATION")))
-        .Concat((dictionary["custom"] as JsonArray ?? new JsonArray()).Select(c => (
+        .Concat(List(dictionary, "custom").Select(c => (
             Value: Text(c?["value"]),
             Kind: c?["label"]?.GetValue<string>() is { Length: > 0 } label ? label.ToUpperInvariant() : "CUSTOM")))
         .ToList();
@@ -38,7 +38,6 @@ app.MapPost("/v1/mask", (HttpRequest request) => Serve(request, body =>
 
     // One pass over the text with longer entries tried first, so a shorter entry never matches inside
     // a longer one or inside a placeholder already written.
-    var map = new Dictionary<string, string>(StringComparer.Ordinal);
     var placeholders = new Dictionary<string, string>(StringComparer.Ordinal);
     var counts = new Dictionary<string, int>(StringComparer.Ordinal);
     var masked = kinds.Count == 0 ? text : Regex.Replace(
@@ -52,11 +51,11 @@ app.MapPost("/v1/mask", (HttpRequest request) => Serve(request, body =>
                 counts[kind] = counts.GetValueOrDefault(kind) + 1;
                 placeholder = $"[{kind}_{counts[kind]}]";
                 placeholders[match.Value] = placeholder;
-                map[placeholder] = match.Value;
             }
             return placeholder;
         });
 
+    var map = placeholders.ToDictionary(p => p.Value, p => p.Key, StringComparer.Ordinal);
     object wireMap = map;
     if (sealMaps)
     {
@@ -115,8 +114,10 @@ async Task<IResult> Serve(HttpRequest request, Func<JsonNode, IResult> handle)
     }
 }
 
-static IEnumerable<string> Values(JsonObject dictionary, string list) =>
-    (dictionary[list] as JsonArray ?? new JsonArray()).Select(Text);
+// A list of the dictionary; a missing one is empty.
+static JsonArray List(JsonObject dictionary, string list) => dictionary[list] as JsonArray ?? new JsonArray();
+
+static IEnumerable<string> Values(JsonObject dictionary, string list) => List(dictionary, list).Select(Text);
 
 // A JSON string's value; anything else makes the body unreadable.
 static string Text(JsonNode? node) => node?.GetValue<string>() ?? throw new JsonException("a string is missing");
