@@ -294,7 +294,7 @@ public static class DictionaryReader
         var separator = DetectSeparator(lines[0]);
         // Lines that are only whitespace were dropped, so the separator comes from the first line
         // with content.
-        return FromRows(lines.Select(l => SplitLine(l, separator).Cast<string>()), assume);
+        return FromRows(lines.Select(l => SplitLine(l, separator)), assume);
     }
 
     private static IList<string> Distinct(IEnumerable<string> values)

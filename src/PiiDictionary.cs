@@ -64,9 +64,7 @@ public sealed class PiiDictionary
                     {
                         entry["label"] = c.Label;
                     }
-                    // The cast makes the list element type object?, so the list fits the
-                    // object-valued map.
-                    return (object?)entry;
+                    return entry;
                 })
                 .ToList();
         }
