@@ -28,8 +28,8 @@ public sealed class DictionaryReport
     {
         // The block is looked up under either of two keys, so a response using either spelling is
         // read.
-        if (Json.Pick(body, "dictionary", "slownik") is not IDictionary<string, object?> slownik
-            || !(slownik.TryGetValue("entries", out var entries) && entries is double))
+        if (Json.Pick(body, "dictionary", "slownik") is not IDictionary<string, object?> block
+            || !(block.TryGetValue("entries", out var entries) && entries is double count))
         {
             return null;
         }
@@ -37,10 +37,10 @@ public sealed class DictionaryReport
         // JSON numbers arrive as doubles and are truncated to int; a reported 3.7 becomes 3.
         return new DictionaryReport
         {
-            Entries = (int)(double)entries!,
-            Limit = slownik.TryGetValue("limit", out var limit) && limit is double l ? (int)l : 0,
-            Truncated = slownik.TryGetValue("truncated", out var truncated) && truncated is true,
-            Dropped = slownik.TryGetValue("dropped", out var dropped) && dropped is double d ? (int)d : 0,
+            Entries = (int)count,
+            Limit = block.TryGetValue("limit", out var limit) && limit is double l ? (int)l : 0,
+            Truncated = block.TryGetValue("truncated", out var truncated) && truncated is true,
+            Dropped = block.TryGetValue("dropped", out var dropped) && dropped is double d ? (int)d : 0,
         };
     }
 }
