@@ -20,11 +20,11 @@ internal static class ErrorMapping
         var parts = new List<string> { reason };
         if (!string.IsNullOrEmpty(hint))
         {
-            parts.Add(hint!);
+            parts.Add(hint);
         }
         if (!string.IsNullOrEmpty(accountUrl))
         {
-            parts.Add(accountUrl!);
+            parts.Add(accountUrl);
         }
         return string.Join(" — ", parts);
     }
@@ -56,8 +56,8 @@ internal static class ErrorMapping
                 // the exception.
                 var maxKb = Whole(Json.Number(body, "maxKB", "maxKB"));
                 var parts = Whole(Json.Number(body, "suggestedParts", "suggestedParts"));
-                var per = maxKb.HasValue ? " (at most " + maxKb.Value.ToString(CultureInfo.InvariantCulture) + " kB)" : "";
-                var plan = parts.HasValue ? " — about " + parts.Value.ToString(CultureInfo.InvariantCulture) + " parts for this one" : "";
+                var kbCeiling = maxKb.HasValue ? " (at most " + maxKb.Value.ToString(CultureInfo.InvariantCulture) + " kB)" : "";
+                var partsSuggestion = parts.HasValue ? " — about " + parts.Value.ToString(CultureInfo.InvariantCulture) + " parts for this one" : "";
                 var maxChars = Whole(Json.Number(body, "maxCharacters", "maxCharacters"));
                 var maxAttachment = Whole(Json.Number(body, "maxAttachmentBytes", "maxAttachmentBytes"));
                 // A character limit takes precedence over an attachment limit, and either one over
@@ -65,8 +65,8 @@ internal static class ErrorMapping
                 var what = maxChars.HasValue
                     ? "the text in the attached file is too long (at most " + maxChars.Value.ToString(CultureInfo.InvariantCulture) + " characters)"
                     : maxAttachment.HasValue
-                        ? "attached file too large" + per
-                        : "request body too large" + per + plan;
+                        ? "attached file too large" + kbCeiling
+                        : "request body too large" + kbCeiling + partsSuggestion;
                 return new PayloadTooLargeException(
                     Whole(Json.Number(body, "max", "maks")) ?? maxChars,
                     WithGuidance(what, hint, accountUrl),
@@ -106,6 +106,6 @@ internal static class ErrorMapping
     private static long? Whole(double? value)
     {
         // Casting truncates toward zero; 12.9 becomes 12.
-        return value.HasValue ? (long)value.Value : (long?)null;
+        return value.HasValue ? (long)value.Value : null;
     }
 }
